@@ -123,7 +123,7 @@ namespace SolvaVo.App.FreeSMS
 			StringPost post = new StringPost(TheKoreanEncoding);
 
 			// accept cookies
-			TheWebAgent.GoToNext("http://www.lgtelecom.com/inc/login_enc.jsp");
+			TheWebAgent.GoToNext("https://www.lgtelecom.com/inc/login_enc.jsp");
 			TheWebAgent.Req.Timeout = 3000;
 			post.AddItem("login_id", id);
 			post.AddItem("login_pw", password);
@@ -150,6 +150,8 @@ namespace SolvaVo.App.FreeSMS
 			html = TheWebAgent.SendRequestAndReadAllHtml();
 
 			startPos = html.IndexOf("TOKEN_REQUEST\" \tvalue=\"");
+			if (startPos == -1)
+				throw new LoginException();
 			startPos += "TOKEN_REQUEST\" \tvalue=\"".Length;
 			delimPos = html.IndexOf("\"", startPos);
 			string token = html.Substring(startPos, delimPos - startPos);

@@ -88,7 +88,7 @@ namespace SolvaVo.App.FreeSMS.Stubs
 				NameValueCollection form = HttpUtility.ParseQueryString(url.Query + "&" + new string(body), Korean);
 				string cookies = headers.GetValueOrDefault("Cookie", ""), cookie = null, html;
 				lock (Issued)
-					html = Page(url.Host + url.AbsolutePath, form, name => Has(name, Regex.Match(cookies, name + "=(\\w+)").Groups[1].Value), ref cookie);
+					html = Page((url.Scheme == "https" ? "https://" : "") + url.Host + url.AbsolutePath, form, name => Has(name, Regex.Match(cookies, name + "=(\\w+)").Groups[1].Value), ref cookie);
 
 				byte[] content = Korean.GetBytes(html ?? "");
 				bool zip = headers.GetValueOrDefault("Accept-Encoding", "").Contains("gzip");
@@ -106,21 +106,22 @@ namespace SolvaVo.App.FreeSMS.Stubs
 			}
 		}
 
-		// the page at url, or null where it refuses
+		// the page at url, or null where it refuses; the login pages take https only
 		static string Page(string url, NameValueCollection form, Func<string, bool> kept, ref string cookie)
 		{
 			switch (url)
 			{
-				case "www.lgtelecom.com/inc/login_enc.jsp":
+				case "https://www.lgtelecom.com/inc/login_enc.jsp":
 					string login = Issue(form["login_id"] == Account[1] && form["login_pw"] == Account[2] ? "SMENC" : "wrong");
 					return "<form action=/siteminderagent/forms/lgtlogin.fcc><input type=hidden name=SMENC value=" + login + ">";
-				case "www.lgtelecom.com/siteminderagent/forms/lgtlogin.fcc":
+				case "https://www.lgtelecom.com/siteminderagent/forms/lgtlogin.fcc":
 					if (Has("SMENC", form["SMENC"]))
 						cookie = "SMSESSION=" + Issue("SMSESSION") + "; domain=.lgtelecom.com; path=/";
 					return "";
 				case "www.lgtelecom.com/SmsLoginCmd.lgtservice":
-					return "<input type=\"hidden\" name=\"TOKEN_REQUEST\" \tvalue=\"" + (kept("SMSESSION") ? Issue("TOKEN_REQUEST") : "")
-						+ "\"><p class=\"name\"><strong>" + Account[3] + "님</strong>";
+					if (!kept("SMSESSION"))
+						return "<form action=\"/inc/login_enc.jsp\">";
+					return "<input type=\"hidden\" name=\"TOKEN_REQUEST\" \tvalue=\"" + Issue("TOKEN_REQUEST") + "\"><p class=\"name\"><strong>" + Account[3] + "님</strong>";
 				case "www.lgtelecom.com/jsp/mp/smsLogin.jsp":
 					if (!kept("SMSESSION") || !Has("TOKEN_REQUEST", form["TOKEN_REQUEST"]))
 						return null;
