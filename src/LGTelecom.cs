@@ -107,7 +107,7 @@ namespace SolvaVo.App.FreeSMS
 				histories.Add(new SentHistory
 				{
 					ID = id,
-					Message = message,
+					Message = HttpUtility.HtmlDecode(message),
 					Recipients = new string[] { recipient },
 					Sent = DateTime.Parse(sent, cultureKoreaS),
 					Status = "성공"	// always
@@ -216,11 +216,15 @@ namespace SolvaVo.App.FreeSMS
 			string html = TheWebAgent.SendRequestAndReadAllHtml();
 
 			startPos = html.IndexOf("<strong>남은건수</strong> <strong><span class=\"accent\">");
+			if (startPos == -1)
+				throw new LoginException();
 			startPos += "<strong>남은건수</strong> <strong><span class=\"accent\">".Length;
 			delimPos = html.IndexOf("<", startPos);
 			string availableString = html.Substring(startPos, delimPos - startPos);
 
 			startPos = html.IndexOf("<strong>전송건수</strong> <strong><span class=\"accent\">");
+			if (startPos == -1)
+				throw new LoginException();
 			startPos += "<strong>전송건수</strong> <strong><span class=\"accent\">".Length;
 			delimPos = html.IndexOf("<", startPos);
 			string usedString = html.Substring(startPos, delimPos - startPos);
@@ -273,7 +277,7 @@ namespace SolvaVo.App.FreeSMS
 			{
 
 				// the way LG split the pages
-				pageUrl = "http://cworld.ez-i.co.kr/mylgt2007/jsp/mp/auth_check.asp?msgnum=1&ctnnum=1&message=YouLGDevelopersAreSuckers&rphone=," + package.Recipients[0].Replace("-", "") + "&UI=" + HttpUtility.UrlEncode(UI) + "&MUI=" + MUI;
+				pageUrl = "http://cworld.ez-i.co.kr/mylgt2007/jsp/mp/auth_check.asp?msgnum=1&ctnnum=1&message=YouLGDevelopersAreSuckers&rphone=," + package.Recipients[0].Replace("-", "") + "&UI=" + HttpUtility.UrlEncode(UI) + "&MUI=" + HttpUtility.UrlEncode(MUI);
 				TheWebAgent.GoToNext(pageUrl);
 				html = TheWebAgent.SendRequestAndReadAllHtml();
 

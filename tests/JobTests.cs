@@ -57,8 +57,8 @@ public class JobTests
 	[Fact]
 	public void History()
 	{
-		Run(0, "me", "secret", "send", "010-1111-2222", "010-5555-6666", "history test");
-		string line = Array.Find(Run(0, "me", "secret", "history").Split('\n'), item => item.EndsWith("\thistory test"));
+		Run(0, "me", "secret", "send", "010-1111-2222", "010-5555-6666", "history & test");
+		string line = Array.Find(Run(0, "me", "secret", "history").Split('\n'), item => item.EndsWith("\thistory & test"));
 		string[] fields = line.Split('\t');
 		Assert.Equal(new string[] { "010-5555-6666", "성공" }, fields[2..4]);
 		Assert.Equal(DateTime.Today, DateTime.Parse(fields[1]).Date);
